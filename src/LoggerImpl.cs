@@ -170,6 +170,10 @@ namespace Siemens.Common.Trace
                     // Registers for on/off changes; the delegate is kept in a static field so it
                     // is not collected.
                     traceConcept.GetNotifedOfTraceOnOff(traceOnOffNotifier);
+
+                    traceCheckTimer = new System.Timers.Timer(timerCycleTimeMs);
+                    traceCheckTimer.Elapsed += TraceCheck;
+                    traceCheckTimer.Start();
                 }
             }
         }

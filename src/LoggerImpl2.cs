@@ -35,6 +35,10 @@ namespace Siemens.Common.Trace
         /// process.
         /// </summary>
         private static DelegateTraceOnOffNotifier traceOnOffNotifier = new DelegateTraceOnOffNotifier(TraceOnOffNotifierCbf);
+        /// <summary>
+        /// Calls TraceCheck every timerCycleTimeMs once the trace service is initialised.
+        /// </summary>
+        private static System.Timers.Timer traceCheckTimer = null;
 
         #endregion
 
@@ -70,13 +74,13 @@ namespace Siemens.Common.Trace
         public static void LOGError(String component, String text, params object[] args)
         {
             String pattern = "**" + text;
-            LOG(I.D, C.Comset, L.ME, text, args);
+            LOG(I.D, C.Comset, L.ME, pattern, args);
         }
 
         public static void LOGErrorUnhandledException(String component, String text, params object[] args)
         {
             String pattern = "* (Exception: )" + text;
-            LOG(I.D, C.Comset, L.ME, text, args);
+            LOG(I.D, C.Comset, L.ME, pattern, args);
         }
 
         public static void LOGFn(String component, String text, params object[] args)
