@@ -76,10 +76,11 @@ static void *watch_folders(void *unused)
         /* While it waits, the thread must not hold up Mono's garbage collector. */
         void *cookie = mono_threads_enter_gc_safe_region(&stackdata);
         int ready = poll(fds, 2, -1);
+        int poll_error = (ready < 0) ? errno : 0;
         ssize_t len = (ready > 0 && fds[0].revents != 0) ? read(inotify_fd, buf, sizeof buf) : 0;
         mono_threads_exit_gc_safe_region(cookie, &stackdata);
 
-        if (fds[1].revents != 0 || (ready < 0 && errno != EINTR))
+        if ((ready > 0 && fds[1].revents != 0) || (ready < 0 && poll_error != EINTR))
             break;
 
         int changed[2] = { 0, 0 };
