@@ -14,6 +14,11 @@ namespace Example
         public static int Main(string[] args)
         {
             int exitCode = 1;
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("Usage: Example FILE");
+                return exitCode;
+            }
             Logger.Log("ENTER:Example.Main({0})", args[0]);
 
             string remotePath;

@@ -687,10 +687,10 @@ namespace Siemens.Common.Trace
         public static void BigDataTest(ulong numOfCycles, ulong minNumOfBytes, ulong maxNumOfBytes)
         {
             LoggerImpl.LOGFb(LoggerImpl.I.D, LoggerImpl.C.Comset, LoggerImpl.L.M, "BigDataTest (cycles = {0}, minLength = {1}, maxLength = {2}", numOfCycles, minNumOfBytes, maxNumOfBytes);
-            // The message length is bounded by the parameters, not by this variable, because the
-            // inner loop overwrites it with b.
+            // A minimum of 0 is raised to 1, and the inner loop starts from there in every cycle.
             ulong numOfBytes = minNumOfBytes;
             if (numOfBytes == 0) numOfBytes = 1;
+            ulong firstNumOfBytes = numOfBytes;
             // The pattern is a running byte counter that wraps at 255 and carries on across
             // messages. For example, if a message ends at 255, the next one starts at 0.
             byte bStart = 1;
@@ -699,7 +699,7 @@ namespace Siemens.Common.Trace
             {
                 // Every length from min to max is sent in each cycle. If min > max, nothing is
                 // sent at all.
-                for (ulong b = minNumOfBytes; b <= maxNumOfBytes; b++)
+                for (ulong b = firstNumOfBytes; b <= maxNumOfBytes; b++)
                 {
                     LoggerImpl.LOG(LoggerImpl.I.D, LoggerImpl.C.Comset, LoggerImpl.L.M, "BigDataTest (current cycle = {0} of {1}, current numOfBytes = {2})", c+1, numOfCycles, b);
                     numOfBytes = b;
@@ -737,8 +737,7 @@ namespace Siemens.Common.Trace
                         else
                         {
                             // The reply is only checked to run on by one from its own first byte,
-                            // not compared to the values that were sent. A 0-length reply skips
-                            // this check.
+                            // not compared to the values that were sent.
                             byte bCheck = BigData1_read[0];
                             for (int i = 0; i < BigData1_read.Length; i++)
                             {

@@ -163,8 +163,6 @@ namespace Siemens.Common.Trace
             if (ThisShouldNotBeLogged(component, TraceDepth.Information))
                 return;
 
-            // This lock, and the one in LogInternal, is taken on _streamWriter, which is null and
-            // then throws whenever no log file is open.
             lock (_streamWriter)
             {
                 if (component != null)
@@ -175,7 +173,7 @@ namespace Siemens.Common.Trace
 
         private static void LogInternal(String text, params object[] args)
         {
-            lock (_streamWriter)
+            lock (_newTrc)
             {
                 System.Diagnostics.Trace.WriteLine((args != null) && (args.Length > 0) ? String.Format(text, args) : text);
 

@@ -75,6 +75,7 @@ namespace Siemens.Common.Trace.Tests
             LoggerImpl.bUseTraceConcept = false;
             try
             {
+                LoggerImpl.LogErrorUnhandledException("plc", "boom");
                 LoggerImpl.LogFile = file;
                 LoggerImpl.TraceDepthMap["comset"] = TraceDepth.Error;
                 LoggerImpl.Log(null, "info {0}", 1);

@@ -88,10 +88,10 @@ namespace Siemens.Common.Trace.Tests
         public void BigDataTest_GetsEveryLengthBackUnchanged()
         {
             int mark = TraceFiles.Lines().Length;
-            EpaApiEvent.BigDataTest(2, 250, 260);
+            EpaApiEvent.BigDataTest(2, 0, 30);
 
             String[] lines = TraceFiles.LinesSince(mark);
-            Assert.Equal(22, lines.Count(line => line.Contains("BigDataTest (current cycle")));
+            Assert.Equal(60, lines.Count(line => line.Contains("BigDataTest (current cycle")));
             Assert.Contains("<<< CS.BigDataTest, number of failures: 0", lines);
         }
     }
