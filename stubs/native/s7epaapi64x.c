@@ -22,6 +22,7 @@
 #include <sys/inotify.h>
 #include <sys/stat.h>
 #include <unistd.h>
+#include "utf16.h"
 
 #define STUB_VERSION "S7DOS stand-in V1.0"
 #define DLL_PROCESS_DETACH 0
@@ -203,11 +204,7 @@ int GetTunnelStatus(void)
 /* uint GetS7DOSVersion(wchar_t *): writes the version text. */
 uint32_t GetS7DOSVersion(uint16_t *buffer)
 {
-    const char *text = STUB_VERSION;
-    int i = 0;
-    for (; text[i]; i++)
-        buffer[i] = (uint16_t)text[i];
-    buffer[i] = 0;
+    write_utf16(buffer, STUB_VERSION);
     return 0;
 }
 
