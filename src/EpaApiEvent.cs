@@ -235,6 +235,7 @@ namespace Siemens.Common.Trace
             if (key != null)
             {
                 str = (string)key.GetValue("Simatic_Oam");
+                key.Close();
             }
 
             LoggerImpl.LOG2Fx(LoggerImpl.I.D, LoggerImpl.C.Comset, LoggerImpl.L.B, "path of Simatic_OAM {0}", str);
@@ -465,9 +466,8 @@ namespace Siemens.Common.Trace
 
 
         /// <summary>
-        /// This is keyed by the text before the first '.' of each plugin entry. Dictionary.Add
-        /// throws on a duplicate key, and nothing around it catches that, so a second connect
-        /// attempt or a repeated prefix aborts the check.
+        /// This is keyed by the text before the first '.' of each plugin entry. A later entry with
+        /// the same prefix replaces the earlier one.
         /// </summary>
         public static Dictionary<string, string> s7DOSTunnelRemotePluginInfo = new Dictionary<string, string>();
 
@@ -567,7 +567,7 @@ namespace Siemens.Common.Trace
                                             // logged and only the version step is skipped; the
                                             // entry is already added.
                                             string[] remPluginEntrieSplit = remPluginEntrie.Split('.');
-                                            s7DOSTunnelRemotePluginInfo.Add(remPluginEntrieSplit[0], remPluginEntrie);
+                                            s7DOSTunnelRemotePluginInfo[remPluginEntrieSplit[0]] = remPluginEntrie;
                                             try
                                             {
                                                 // A non-numeric major part throws here. It is
@@ -1004,9 +1004,13 @@ namespace Siemens.Common.Trace
              */
             // calculate the number of packets
             ulong numberOfScpPackets = totalLengthOfFile / 65001;
+            // A file under one packet still takes one cycle.
+            if (numberOfScpPackets == 0) numberOfScpPackets = 1;
 
             // calculate the time difference for one packet = one cycle
             ulong diffMsPerOneCycle = (numberOfScpPackets * diffMsPerCycle);
+            // A measured time of 0 ms is counted as 1 ms.
+            if (diffMsPerOneCycle == 0) diffMsPerOneCycle = 1;
 
             // calculate the download speed
             theDownloadSpeedKBPerSec = totalLengthOfFile / diffMsPerOneCycle;

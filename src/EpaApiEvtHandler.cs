@@ -75,10 +75,11 @@ namespace Siemens.Common.Trace
             // called.
             this.evtThread = new Thread(EvtThreadProc);
             this.evtThread.IsBackground = true;
-            // The constructor spins until the thread is alive. bIsOk can still be false just after
-            // this, because the worker sets it only after it gets both handles.
+            // The constructor spins until the thread has started; it may have ended already when
+            // it got no handles. bIsOk can still be false just after this, because the worker
+            // sets it only after it gets both handles.
             this.evtThread.Start();
-            while (!this.evtThread.IsAlive);
+            while ((this.evtThread.ThreadState & System.Threading.ThreadState.Unstarted) != 0);
         }
 
         /// <summary>

@@ -100,6 +100,9 @@ namespace Siemens.Common.Trace
                 // file because it is now over the limit.
                 LogFile = null;
                 LogFile = tempLogFile;
+                // If the file can't be opened again, the writer is null and the text is dropped.
+                if (_streamWriter == null)
+                    return;
             }
 
             // Without arguments the text is written verbatim, so braces in it need no escaping.
@@ -163,7 +166,7 @@ namespace Siemens.Common.Trace
             if (ThisShouldNotBeLogged(component, TraceDepth.Information))
                 return;
 
-            lock (_streamWriter)
+            lock (_newTrc)
             {
                 if (component != null)
                     text = "[" + component + "] " + text;

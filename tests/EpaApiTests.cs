@@ -84,6 +84,11 @@ namespace Siemens.Common.Trace.Tests
             Assert.Equal(EpaApiEvent.theDownloadSpeedKBPerSecMax, EpaApiEvent.theDownloadSpeedKBPerSec);
             EpaApiEvent.SetDownloadSpeedKBPerSec(1000, 6500100);
             Assert.Equal(EpaApiEvent.theDownloadSpeedKBPerSecMin, EpaApiEvent.theDownloadSpeedKBPerSec);
+            // A file under one packet and a time of 0 ms.
+            EpaApiEvent.SetDownloadSpeedKBPerSec(65, 60000);
+            Assert.Equal(923ul, EpaApiEvent.theDownloadSpeedKBPerSec);
+            EpaApiEvent.SetDownloadSpeedKBPerSec(0, 6500100);
+            Assert.Equal(EpaApiEvent.theDownloadSpeedKBPerSecMax, EpaApiEvent.theDownloadSpeedKBPerSec);
             EpaApiEvent.SetDownloadSpeedKBPerSec(65, 6500100);
             Assert.Equal(1000ul, EpaApiEvent.theDownloadSpeedKBPerSec);
 

@@ -97,6 +97,13 @@ namespace Siemens.Common.Trace.Tests
                 LoggerImpl.Log(null, new String('x', 10 * 1024 * 1024));
                 LoggerImpl.Log(null, "after restart");
                 Assert.Equal(new[] { "INF: after restart" }, TraceFiles.Lines(file));
+
+                // A restart whose file can't be opened again drops the line.
+                LoggerImpl.Log(null, new String('x', 10 * 1024 * 1024));
+                File.Delete(file);
+                Directory.CreateDirectory(file);
+                LoggerImpl.Log(null, "dropped");
+                Assert.False(File.Exists(file));
             }
             finally
             {

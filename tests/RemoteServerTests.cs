@@ -11,7 +11,7 @@ namespace Siemens.Common.Trace.Tests
     {
         /// <summary>
         /// The one connect of the process, to a server whose plugin list holds a higher major
-        /// version and on which this program's instance runs.
+        /// version and a repeated name, and on which this program's instance runs.
         /// </summary>
         public class Server
         {
@@ -20,7 +20,7 @@ namespace Siemens.Common.Trace.Tests
 
             public Server()
             {
-                File.WriteAllLines(Path.Combine(Folder, "plugins.txt"), new[] { "S7Plg.2.0.1", "Cfg.1.4" });
+                File.WriteAllLines(Path.Combine(Folder, "plugins.txt"), new[] { "S7Plg.2.0.1", "Cfg.1.4", "Cfg.1.5" });
                 File.WriteAllLines(Path.Combine(Folder, "instances.txt"), new[] { "Global\\" + EpaApiEvent.get_ApplicationGUID });
                 bConnected = EpaApiEvent.S7DOSTunnelActiveAndSimNetOnSvrSide();
             }
@@ -38,7 +38,7 @@ namespace Siemens.Common.Trace.Tests
         {
             Assert.True(server.bConnected);
             Assert.Equal("S7Plg.2.0.1", EpaApiEvent.s7DOSTunnelRemotePluginInfo["S7Plg"]);
-            Assert.Equal("Cfg.1.4", EpaApiEvent.s7DOSTunnelRemotePluginInfo["Cfg"]);
+            Assert.Equal("Cfg.1.5", EpaApiEvent.s7DOSTunnelRemotePluginInfo["Cfg"]);
             Assert.Equal("2", EpaApiEvent.GetAndResetRequiredMajorTechnVersion());
             Assert.Equal(S7DosTunnelPlgState.OtherComSetInstanceRunning, EpaApiEvent.GetFinalS7DOSTunnelStateAfterLoadingOfPlgs());
             Assert.Equal(Environment.MachineName, EpaApiEvent.getNameOfRemoteServer());
