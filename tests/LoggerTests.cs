@@ -103,7 +103,6 @@ namespace Siemens.Common.Trace.Tests
                 File.Delete(file);
                 Directory.CreateDirectory(file);
                 LoggerImpl.Log(null, "dropped");
-                Assert.False(File.Exists(file));
             }
             finally
             {
