@@ -19,8 +19,8 @@ namespace Siemens.Common.Trace
         public static EpaApiEvtHandler epaApiEvtHandler = null;
         public static EpaApiPluginEvtHandler evt = null;
         private static List<string> _functionlist64only = new List<string>() { "LogDeviceNotifyChange", "LogNameNotifyChange", "GetTunnelStatus", "LogDeviceExists", "GetS7DOSVersion", "PGSP_Scan" };
-        private static Dictionary<string, System.Delegate> _map = new Dictionary<string, System.Delegate>();
-        private static Dictionary<string, System.Delegate> __map = new Dictionary<string, System.Delegate>();
+        private static Dictionary<string, System.Delegate> _s7EpaApiFunctions = new Dictionary<string, System.Delegate>();
+        private static Dictionary<string, System.Delegate> _s7OtbxdxFunctions = new Dictionary<string, System.Delegate>();
 
         private static IntPtr s7EpaApiLib = IntPtr.Zero;
         private static IntPtr s7OtbxdxLib = IntPtr.Zero;
@@ -55,8 +55,8 @@ namespace Siemens.Common.Trace
         {
 
             // Both libraries are loaded and the handlers created only when PROCESSOR_ARCHITECTURE
-            // is "AMD64". In any other process, _map and __map stay empty and both handlers stay
-            // null.
+            // is "AMD64". In any other process, _s7EpaApiFunctions and _s7OtbxdxFunctions stay
+            // empty and both handlers stay null.
             if (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") == "AMD64")
             {
                 evt = new EpaApiPluginEvtHandler();
@@ -98,8 +98,8 @@ namespace Siemens.Common.Trace
                 return;
             }
             // The handle is kept in a static field so FreeS7EpaApi_and_S7OtbxdxDLL can release it.
-            // Delegates in _map point into this module, so they must not be called after it is
-            // freed.
+            // Delegates in _s7EpaApiFunctions point into this module, so they must not be called
+            // after it is freed.
             s7EpaApiLib = LoadLibrary(strS7Path);
             if (s7EpaApiLib == IntPtr.Zero)
             {
@@ -108,8 +108,9 @@ namespace Siemens.Common.Trace
 
             string funcSuffix = "64";
 
-            // _map only holds the functions that loaded. The wrappers index _map directly, so
-            // calling one whose load failed throws KeyNotFoundException.
+            // _s7EpaApiFunctions only holds the functions that loaded. The wrappers index
+            // _s7EpaApiFunctions directly, so calling one whose load failed throws
+            // KeyNotFoundException.
             for (int i = 0; i < _functionlist64only.Count; i++)
             {
                 string name = (string)_functionlist64only[i];
@@ -132,10 +133,10 @@ namespace Siemens.Common.Trace
                     // The delegate type is looked up by name as "Siemens.Common.Trace." + export
                     // name + "Delegate64", so each entry in _functionlist64only needs a matching
                     // delegate type in this namespace. If it has none, the function is logged as
-                    // not set and never enters _map.
+                    // not set and never enters _s7EpaApiFunctions.
                     Type dgtype = Type.GetType("Siemens.Common.Trace." + name + "Delegate" + funcSuffix);
                     if (dgtype != null && addr != IntPtr.Zero)
-                        _map[name] = Marshal.GetDelegateForFunctionPointer(addr, dgtype);
+                        _s7EpaApiFunctions[name] = Marshal.GetDelegateForFunctionPointer(addr, dgtype);
                     else
                         LoggerImpl.LOG3(LoggerImpl.I.D, LoggerImpl.C.Comset, LoggerImpl.L.BE, "**Could not set fn " + name);
                 }
@@ -163,8 +164,8 @@ namespace Siemens.Common.Trace
                 LoggerImpl.LOG3(LoggerImpl.I.D, LoggerImpl.C.Comset, LoggerImpl.L.BE, "*s7dllPath does not exist.(1)");
                 return;
             }
-            // The handle is kept for FreeS7EpaApi_and_S7OtbxdxDLL. The delegate in __map points
-            // into this module.
+            // The handle is kept for FreeS7EpaApi_and_S7OtbxdxDLL. The delegate in
+            // _s7OtbxdxFunctions points into this module.
             s7OtbxdxLib = LoadLibrary(strS7Path);
             if (s7OtbxdxLib == IntPtr.Zero)
             {
@@ -181,7 +182,7 @@ namespace Siemens.Common.Trace
                 // s7dos_releaseDelegate64.
                 Type dgtype = Type.GetType("Siemens.Common.Trace." + name + "Delegate64");
                 if (dgtype != null && addr != IntPtr.Zero)
-                    __map[name] = Marshal.GetDelegateForFunctionPointer(addr, dgtype);
+                    _s7OtbxdxFunctions[name] = Marshal.GetDelegateForFunctionPointer(addr, dgtype);
             }
             catch (Exception ex)
             {
@@ -254,7 +255,7 @@ namespace Siemens.Common.Trace
 
             // DynamicInvoke wraps any native-side exception in TargetInvocationException. Nothing
             // catches it here, so both buffers are not freed on that path.
-            int error = (int)_map["LogDeviceNotifyChange"].DynamicInvoke(new object[] { logDeviceName, bWatchSubTree, filter, evtName, ptrErr, ptrEvent });
+            int error = (int)_s7EpaApiFunctions["LogDeviceNotifyChange"].DynamicInvoke(new object[] { logDeviceName, bWatchSubTree, filter, evtName, ptrErr, ptrEvent });
 
             // The handle is read from ptrErr, not ptrEvent, and only when error is 0. On any other
             // result the method returns IntPtr.Zero.
@@ -277,7 +278,7 @@ namespace Siemens.Common.Trace
             IntPtr winHandle = IntPtr.Zero;
             LogStart("LogNameNotifyChange", logName.ToString());
 
-            int error = (int)_map["LogNameNotifyChange"].DynamicInvoke(new object[] { logName, bWatchSubTree, filter, evtName, ptrErr, ptrEvent });
+            int error = (int)_s7EpaApiFunctions["LogNameNotifyChange"].DynamicInvoke(new object[] { logName, bWatchSubTree, filter, evtName, ptrErr, ptrEvent });
 
             // The same as LogDeviceNotifyChange: the handle comes from ptrErr only on success.
             if (error == 0)
@@ -302,13 +303,13 @@ namespace Siemens.Common.Trace
             LogStart("GetS7DosVersion");
 
             // 0xffff stays the result only if the delegate returns without assigning. Any
-            // exception, including a missing _map entry, gives 0xABCD. A caller can only tell
-            // success by 0.
+            // exception, including a missing _s7EpaApiFunctions entry, gives 0xABCD. A caller can
+            // only tell success by 0.
             UInt32 error = 0xffff;
 
             try
             {
-                error = (UInt32)_map["GetS7DOSVersion"].DynamicInvoke(new object[] { version });                
+                error = (UInt32)_s7EpaApiFunctions["GetS7DOSVersion"].DynamicInvoke(new object[] { version });                
             }
             catch (Exception e)
             {
@@ -333,7 +334,7 @@ namespace Siemens.Common.Trace
 
             try
             {
-                error = (UInt32)_map["PGSP_Scan"].DynamicInvoke(new object[] { });
+                error = (UInt32)_s7EpaApiFunctions["PGSP_Scan"].DynamicInvoke(new object[] { });
             }
             catch (Exception e)
             {
@@ -371,8 +372,8 @@ namespace Siemens.Common.Trace
                     bS7DOSTunnelActive = false;
                     LogStart("GetTunnelStatus");
                     // Any non-zero status counts as active. This throws if GetTunnelStatus is not
-                    // in _map.
-                    nTunnelStatus = (int)_map["GetTunnelStatus"].DynamicInvoke(new object[] { });                    
+                    // in _s7EpaApiFunctions.
+                    nTunnelStatus = (int)_s7EpaApiFunctions["GetTunnelStatus"].DynamicInvoke(new object[] { });                    
                     LogResult("GetTunnelStatus", (Int32)nTunnelStatus);
 
                     if (nTunnelStatus != 0)
@@ -430,17 +431,17 @@ namespace Siemens.Common.Trace
 
                 // The first GuidAttribute on the executing assembly wins. The fixed fallback below
                 // is used only when there is none.
-                object[] o = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), true);
-                if ((o != null) && (o.Length > 0))
+                object[] attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), true);
+                if ((attributes != null) && (attributes.Length > 0))
                 {
-                    foreach (object ooo in o)
+                    foreach (object attribute in attributes)
                     {
                         // check for GuidAttribute Type
-                        System.Runtime.InteropServices.GuidAttribute g = ooo as System.Runtime.InteropServices.GuidAttribute;
+                        System.Runtime.InteropServices.GuidAttribute guidAttribute = attribute as System.Runtime.InteropServices.GuidAttribute;
 
-                        if (g != null)
+                        if (guidAttribute != null)
                         {
-                            _applicationGUID = g.Value;
+                            _applicationGUID = guidAttribute.Value;
                             return _applicationGUID;
                         }
                     }

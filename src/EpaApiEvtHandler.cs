@@ -118,14 +118,14 @@ namespace Siemens.Common.Trace
         private void EvtThreadProc()
         {
             // create events for changes in LogDev and LogName
-            string telt1 = "Global\\CSLogDevEvt";
+            string logDevEvtName = "Global\\CSLogDevEvt";
             // Both event names are in the Global namespace, so the objects are visible across
             // sessions.
-            string telt2 = "Global\\CSLogNameEvt";
+            string logNameEvtName = "Global\\CSLogNameEvt";
 
             // get changed events from EPA-manager
-            IntPtr evtHdlLogDev = EpaApiEvent.LogDeviceNotifyChange("", true, (uint)0, telt1);
-            IntPtr evtHdlLogName = EpaApiEvent.LogNameNotifyChange("", true, (uint)0, telt2);
+            IntPtr evtHdlLogDev = EpaApiEvent.LogDeviceNotifyChange("", true, (uint)0, logDevEvtName);
+            IntPtr evtHdlLogName = EpaApiEvent.LogNameNotifyChange("", true, (uint)0, logNameEvtName);
 
             // If either handle is missing, the thread ends with bIsOk still false, so callers
             // never use the counters.

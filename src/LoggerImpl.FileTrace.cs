@@ -26,7 +26,7 @@ namespace Siemens.Common.Trace
         /// </summary>
         private const int _maxFileSize = 10485760; // 10 MB
         public static bool bUseTraceConcept = true;    // flag indicates whether TraceConcept is used for tracing or not (plain file tracing)
-        private static readonly Object _newTrc = new Object();
+        private static readonly Object _traceLock = new Object();
 
         #endregion
 
@@ -166,7 +166,7 @@ namespace Siemens.Common.Trace
             if (ThisShouldNotBeLogged(component, TraceDepth.Information))
                 return;
 
-            lock (_newTrc)
+            lock (_traceLock)
             {
                 if (component != null)
                     text = "[" + component + "] " + text;
@@ -176,7 +176,7 @@ namespace Siemens.Common.Trace
 
         private static void LogInternal(String text, params object[] args)
         {
-            lock (_newTrc)
+            lock (_traceLock)
             {
                 System.Diagnostics.Trace.WriteLine((args != null) && (args.Length > 0) ? String.Format(text, args) : text);
 

@@ -234,7 +234,7 @@ namespace Siemens.Common.Trace
         #region "Private methods"
 
         /// <summary>
-        /// Both output paths are serialised on _newTrc. A level outside I1 to I10 adds no
+        /// Both output paths are serialised on _traceLock. A level outside I1 to I10 adds no
         /// indentation.
         /// </summary>
         private static void LOGInternal(I additionalIdentation, C category, L level, String text, params object[] args)
@@ -279,7 +279,7 @@ namespace Siemens.Common.Trace
             }
 
             String realText = strIdent + text;
-            lock (_newTrc)
+            lock (_traceLock)
             {
                 if (bUseTraceConcept == false)
                     Log("comset", realText, args);
