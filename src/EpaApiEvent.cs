@@ -82,8 +82,6 @@ namespace Siemens.Common.Trace
 
         private static void LoadS7EpaApiDLL_and_AssociatedFilePtr()
         {
-            string strS7DLLname = "s7epaapi.dll";
-
             string strS7Path = GetSimaticOAMPath();
             if (string.IsNullOrEmpty(strS7Path))
             {
@@ -113,7 +111,7 @@ namespace Siemens.Common.Trace
             // KeyNotFoundException.
             for (int i = 0; i < _functionlist64only.Count; i++)
             {
-                string name = (string)_functionlist64only[i];
+                string name = _functionlist64only[i];
                 try
                 {
                     // A missing export is only logged here. The loop still goes on, so the other
@@ -149,8 +147,6 @@ namespace Siemens.Common.Trace
 
         private static void LoadS7OtbxdxDLL_and_AssociatedFilePtr()
         {
-            string strS7DLLname = "s7otbxdx.dll";
-
             string strS7Path = GetSimaticOAMPath();
             if (string.IsNullOrEmpty(strS7Path))
             {
@@ -267,7 +263,7 @@ namespace Siemens.Common.Trace
 
             Marshal.FreeHGlobal(ptrEvent);
             Marshal.FreeHGlobal(ptrErr);
-            LogResult("LogDeviceNotifyChange", result, (int)error);
+            LogResult("LogDeviceNotifyChange", result, error);
             return winHandle;
         }
  
@@ -289,7 +285,7 @@ namespace Siemens.Common.Trace
 
             Marshal.FreeHGlobal(ptrEvent);
             Marshal.FreeHGlobal(ptrErr);
-            LogResult("LogNameNotifyChange", result, (int)error);
+            LogResult("LogNameNotifyChange", result, error);
             return winHandle;
         }
 
@@ -374,7 +370,7 @@ namespace Siemens.Common.Trace
                     // Any non-zero status counts as active. This throws if GetTunnelStatus is not
                     // in _s7EpaApiFunctions.
                     nTunnelStatus = (int)_s7EpaApiFunctions["GetTunnelStatus"].DynamicInvoke(new object[] { });                    
-                    LogResult("GetTunnelStatus", (Int32)nTunnelStatus);
+                    LogResult("GetTunnelStatus", nTunnelStatus);
 
                     if (nTunnelStatus != 0)
                     {
@@ -518,7 +514,7 @@ namespace Siemens.Common.Trace
 
                     // The target is the "*_/" wildcard prefix plus the ComSet logical-device name.
                     String net2_simnet_ground_zero = "*_/" + Convert.ToString(ScpLogDev.ComSet);
-                    if (global_remoteServerScpFunctions.ScpOpen(net2_simnet_ground_zero, 1, out scpRet))
+                    if (global_remoteServerScpFunctions.ScpOpen(net2_simnet_ground_zero, (int)ScpHndl.Std, out scpRet))
                     {
                         // This is an intermediate state. It stays as the result if the open
                         // succeeds but no valid COMSETTEST reply arrives.
@@ -546,7 +542,7 @@ namespace Siemens.Common.Trace
                         c.strServer = pcName;
 
                         request.ScpData = c;
-                        global_remoteServerScpFunctions.ScpSendReceive(1, out scpRet, request, out reqResponse, SCP_VALUES.TIMEOUT_CLOUDCONNECT_TUNNEL, SCP_VALUES.RETRIES_CLOUDCONNECT_TUNNEL);                          
+                        global_remoteServerScpFunctions.ScpSendReceive((int)ScpHndl.Std, out scpRet, request, out reqResponse, SCP_VALUES.TIMEOUT_CLOUDCONNECT_TUNNEL, SCP_VALUES.RETRIES_CLOUDCONNECT_TUNNEL);                          
                         if ((scpRet == SCP_ERRORS.SCPERR_NONE) && (reqResponse != null) && reqResponse.ScpData != null)
                         {
                             COMSETTEST c_resp = reqResponse.ScpData as COMSETTEST;
@@ -721,7 +717,7 @@ namespace Siemens.Common.Trace
 
                     // This needs a connection kept by S7DOSTunnelActiveAndSimNetOnSvrSide; if the
                     // global is null, this throws.
-                    global_remoteServerScpFunctions.ScpSendReceive(1, out scpResponse, request, out reqResponse, SCP_VALUES.TIMEOUT_CLOUDCONNECT_TUNNEL, SCP_VALUES.RETRIES_CLOUDCONNECT_TUNNEL);
+                    global_remoteServerScpFunctions.ScpSendReceive((int)ScpHndl.Std, out scpResponse, request, out reqResponse, SCP_VALUES.TIMEOUT_CLOUDCONNECT_TUNNEL, SCP_VALUES.RETRIES_CLOUDCONNECT_TUNNEL);
 
                     if ((scpResponse == SCP_ERRORS.SCPERR_NONE) && (reqResponse != null) && reqResponse.ScpData != null)
                     {
@@ -835,7 +831,7 @@ namespace Siemens.Common.Trace
 
                     SCP_ERRORS scpResponse = SCP_ERRORS.SCPERR_NONE;
                     SCPRESPONSE reqResponse = null;
-                    ret = global_remoteServerScpFunctions.ScpSendReceive(1, out scpResponse, request, out reqResponse, SCP_VALUES.TIMEOUT_CLOUDCONNECT_TUNNEL, SCP_VALUES.RETRIES_CLOUDCONNECT_TUNNEL);
+                    ret = global_remoteServerScpFunctions.ScpSendReceive((int)ScpHndl.Std, out scpResponse, request, out reqResponse, SCP_VALUES.TIMEOUT_CLOUDCONNECT_TUNNEL, SCP_VALUES.RETRIES_CLOUDCONNECT_TUNNEL);
 
                     if (ret == false)
                     {
@@ -944,7 +940,7 @@ namespace Siemens.Common.Trace
                 }
 
 
-                ret = global_remoteServerScpFunctions.ScpSendReceive(1, out scpResponse, request, out reqResponse, SCP_VALUES.TIMEOUT_CLOUDCONNECT_TUNNEL, scpTimeInSecs);
+                ret = global_remoteServerScpFunctions.ScpSendReceive((int)ScpHndl.Std, out scpResponse, request, out reqResponse, SCP_VALUES.TIMEOUT_CLOUDCONNECT_TUNNEL, scpTimeInSecs);
 
                 if (ret == false)
                 {
@@ -1040,11 +1036,9 @@ namespace Siemens.Common.Trace
         public static string EstimateDurationDownloadOfZipFile(ulong sizeOfZipFileInBytes, out Int32 timeInSeconds)
         {            
             ulong estimatedTimeInSec =0;
-            ulong estimatedDuration = 0;
-            ulong sizeOfZipFileInKB = (ulong)sizeOfZipFileInBytes / 1024;
-            ulong sizeOfZipFileInMB = (ulong)sizeOfZipFileInKB / 1024;
+            ulong sizeOfZipFileInKB = sizeOfZipFileInBytes / 1024;
 
-            // KB and MB use integer division. Example: 10,485,760 bytes is 10240 KB; at 1000 KB/s
+            // KB uses integer division. Example: 10,485,760 bytes is 10240 KB; at 1000 KB/s
             // that is 10 s, plus 20 s of fixed overhead, giving 30.
             estimatedTimeInSec = sizeOfZipFileInKB / theDownloadSpeedKBPerSec;
             estimatedTimeInSec += 20;
@@ -1065,7 +1059,7 @@ namespace Siemens.Common.Trace
             string answer = string.Format("{0:00}:{1:00}:{2:00}", (int)t.TotalHours, t.Minutes, t.Seconds);
 
             LoggerImpl.LOG3Fx(LoggerImpl.I.D, LoggerImpl.C.Comset, LoggerImpl.L.d, "EstimateDurationDownloadOfZipFile: {0}", answer);
-            return(Convert.ToString(answer));
+            return(answer);
         }
 
 
@@ -1309,7 +1303,7 @@ namespace Siemens.Common.Trace
 
                 ccType = ccAssembly.GetType("Net2Assembly.DotNetVersionHandler");
 
-                ccMethod = (MethodInfo)ccType.GetMethod("S7CloudConnectCheck");
+                ccMethod = ccType.GetMethod("S7CloudConnectCheck");
 
                 ccObj = Activator.CreateInstance(ccType);
 

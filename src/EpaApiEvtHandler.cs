@@ -124,8 +124,8 @@ namespace Siemens.Common.Trace
             string logNameEvtName = "Global\\CSLogNameEvt";
 
             // get changed events from EPA-manager
-            IntPtr evtHdlLogDev = EpaApiEvent.LogDeviceNotifyChange("", true, (uint)0, logDevEvtName);
-            IntPtr evtHdlLogName = EpaApiEvent.LogNameNotifyChange("", true, (uint)0, logNameEvtName);
+            IntPtr evtHdlLogDev = EpaApiEvent.LogDeviceNotifyChange("", true, 0, logDevEvtName);
+            IntPtr evtHdlLogName = EpaApiEvent.LogNameNotifyChange("", true, 0, logNameEvtName);
 
             // If either handle is missing, the thread ends with bIsOk still false, so callers
             // never use the counters.
@@ -182,7 +182,7 @@ namespace Siemens.Common.Trace
                         LoggerImpl.LOG3Fx(LoggerImpl.I.I5, LoggerImpl.C.Comset, LoggerImpl.L.DE, "*S7EpaApi,EvtThreadProc: WaitAny -> is stopped by event");
                         bEvtThreadMustContinue = false;
                     }
-                    else if (workWhat == (int)WaitHandle.WaitTimeout)
+                    else if (workWhat == WaitHandle.WaitTimeout)
                     {
                         if (bThreadMustStop)
                         {

@@ -394,7 +394,7 @@ namespace Siemens.Common.Trace
             traceLevels[5].traceLevelDescription = "tracing details (data)";
 
             //trace setting for this module at startup
-            startTL.traceLevel = (uint)(LEV_MAIN | LEV_BASE | LEV_ERROR);
+            startTL.traceLevel = LEV_MAIN | LEV_BASE | LEV_ERROR;
             startTL.traceToFile = startTL.traceToRingFile = 1;
 
             return traceConcept.InitTraceConcept(modInfo, traceLevels, startTL);
