@@ -787,7 +787,7 @@ namespace Siemens.Common.Trace
 
             
             LoggerImpl.LOG2Fb(LoggerImpl.I.D, LoggerImpl.C.Comset, LoggerImpl.L.B, "FileTransferToServer, local = {0}, remote = {1}",
-                    Convert.ToString(localSourcePath), Convert.ToString(remoteDestinationPath));
+                    localSourcePath, remoteDestinationPath);
             
 
             bool ret = true;
@@ -908,7 +908,7 @@ namespace Siemens.Common.Trace
         public static bool FileTransferFromServer(string remoteSourcePath, out byte[] remoteFileBytes, bool bDoDeleteAfterRead = false, bool bUseMaxScpRetry = false, ulong minSizeForSpeedTest = 0, ulong speedTestSize = 0)
         {
             LoggerImpl.LOG2Fb(LoggerImpl.I.D, LoggerImpl.C.Comset, LoggerImpl.L.B, "FileTransferFromServer, remote = {0}, doDeleteAfterRead = {1}",
-                    Convert.ToString(remoteSourcePath), bDoDeleteAfterRead);
+                    remoteSourcePath, bDoDeleteAfterRead);
             
             
             bool ret = true;          

@@ -141,8 +141,6 @@ namespace Siemens.Common.Trace
             // Setting LogFile to an empty string disposes any open writer and opens no file.
             LogFile = String.Empty;
 
-            String sLocation = Directory.GetCurrentDirectory();
-
             if (bUseTraceConcept == true)
             {
                 bool bInitialized = InitTraceConcept();
